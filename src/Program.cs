@@ -31,6 +31,8 @@ namespace activation
                         }
                     }
                 }
+                // Keeps the mutex from being collected, and its handle closed, before the work is done.
+                GC.KeepAlive(mutexForLaunch);
             }
         }
     }
