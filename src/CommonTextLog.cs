@@ -22,18 +22,20 @@ namespace activation
 
             try
             {
-                FileStream fileStream = new FileStream(logPath.ToString(), FileMode.OpenOrCreate);
-
-                if (fileStream != null)
+                // Disposed on an I/O error too, so the file is not left open and locked.
+                using (FileStream fileStream = new FileStream(logPath.ToString(), FileMode.OpenOrCreate))
                 {
-                    // Seeking to the end makes OpenOrCreate act as append, keeping earlier
-                    // entries.
-                    fileStream.Position = fileStream.Length;
-                    StreamWriter streamWriter = new StreamWriter(fileStream);
-                    streamWriter.Write(DateTime.Now.ToString() + ": " + errMsg + Environment.NewLine);
-                    streamWriter.Flush();
-                    streamWriter.Close();
-                    fileStream.Close();
+                    if (fileStream != null)
+                    {
+                        // Seeking to the end makes OpenOrCreate act as append, keeping earlier
+                        // entries.
+                        fileStream.Position = fileStream.Length;
+                        StreamWriter streamWriter = new StreamWriter(fileStream);
+                        streamWriter.Write(DateTime.Now.ToString() + ": " + errMsg + Environment.NewLine);
+                        streamWriter.Flush();
+                        streamWriter.Close();
+                        fileStream.Close();
+                    }
                 }
             }
             catch
