@@ -55,6 +55,7 @@ namespace activation
                 if (isImpersonated)
                 {
                     GetIEConfigProxyServer(ref strAutoConfigProxy, ref strLANProxyServer);
+                    Result = true;
                 }
 
                 // Revert before closing the token and doing further work, or the thread keeps the
