@@ -27,7 +27,7 @@ namespace activation
         /// Returns the proxy that auto-discovery (DHCP and DNS) picks for the registration host, or
         /// "" when discovery or PAC evaluation fails.
         /// </summary>
-        public string GetDetectiveProxyAddress()
+        public string GetDetectedProxyAddress()
         {
             string strPacUri = "";
             IntPtr pPacUri = IntPtr.Zero;
@@ -70,7 +70,7 @@ namespace activation
             // Candidates are packed from index 0, so the first empty slot ends the list.
             string[] strProxyServers = new string[3];
             string strLANProxyServer = "";
-            string strAutoProxyServer = GetDetectiveProxyAddress();
+            string strAutoProxyServer = GetDetectedProxyAddress();
             string strAutoConfigProxyServer = "";
             int count = 0;
 
