@@ -32,7 +32,7 @@ namespace activation
         /// and closes the token. The refs stay unchanged when no user token can be obtained, e.g.
         /// nobody is logged on or the caller lacks the rights WTSQueryUserToken needs.
         /// </summary>
-        public static bool CreateProcessAsActiveUserImpersonated(ref string strAutoConfigProxy, ref string strLANProxyServer)
+        public static bool GetIEConfigProxyServerAsActiveUser(ref string strAutoConfigProxy, ref string strLANProxyServer)
         {
             bool Result = false;
 

@@ -76,7 +76,7 @@ namespace activation
 
             strProxyServers[0] = strProxyServers[1] = strProxyServers[2] = "";
 
-            UserInfo.CreateProcessAsActiveUserImpersonated(ref strAutoConfigProxyServer, ref strLANProxyServer);
+            UserInfo.GetIEConfigProxyServerAsActiveUser(ref strAutoConfigProxyServer, ref strLANProxyServer);
 
             if (!string.IsNullOrEmpty(strLANProxyServer)) strProxyServers[count++] = strLANProxyServer;
             if (!string.IsNullOrEmpty(strAutoProxyServer)) strProxyServers[count++] = strAutoProxyServer;
