@@ -62,7 +62,7 @@ namespace activation
         /// then the user's auto-config setting, stopping at the first success; if all fail, one
         /// last try with no proxy given.
         /// </summary>
-        public bool SendSerialNumber2Server(string serrialnumber)
+        public bool SendSerialNumber2Server(string serialnumber)
         {
             bool ret = false;
             activation.eu.pelvovan.activation.Activation activation = new activation.eu.pelvovan.activation.Activation();
@@ -91,7 +91,7 @@ namespace activation
                 {
                     break;
                 }
-                if (SendSerialNumberwithSpecificProxy2Server(activation, strProxyServers[count], serrialnumber))
+                if (SendSerialNumberwithSpecificProxy2Server(activation, strProxyServers[count], serialnumber))
                 {
                     ret = true;
                     break;
@@ -102,7 +102,7 @@ namespace activation
             {
                 // After a failed try the client's Proxy has been reset to the default, so this
                 // attempt uses the default proxy.
-                if (SendSerialNumberwithSpecificProxy2Server(activation, "", serrialnumber))
+                if (SendSerialNumberwithSpecificProxy2Server(activation, "", serialnumber))
                 {
                     ret = true;
                 }
