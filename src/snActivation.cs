@@ -177,13 +177,13 @@ namespace activation
         public bool IsActivated()
         {
             bool isActivated = false;
-            Microsoft.Win32.RegistryKey xResiter = null;
+            Microsoft.Win32.RegistryKey registryKey = null;
 
             try
             {
-                xResiter = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(strActivationKeyName, true);
+                registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(strActivationKeyName, true);
                 // A missing value makes ToString throw, which the catch turns into false.
-                if ((xResiter != null) && ("1" == xResiter.GetValue(strActivationValueName).ToString()))
+                if ((registryKey != null) && ("1" == registryKey.GetValue(strActivationValueName).ToString()))
                 {
                     isActivated = true;
                 }
@@ -205,32 +205,32 @@ namespace activation
 
             string m_NotNeedActivation = string.Format("{0}", 1);
 
-            Microsoft.Win32.RegistryKey xResiter = null;
+            Microsoft.Win32.RegistryKey registryKey = null;
 
             try
             {
-                xResiter = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(strActivationKeyName, true);
+                registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(strActivationKeyName, true);
             }
             catch
             {
                 return;
             }
 
-            if (xResiter == null)
+            if (registryKey == null)
             {
-                xResiter = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(strActivationKeyName);
+                registryKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(strActivationKeyName);
             }
 
             try
             {
-                xResiter.SetValue(strActivationValueName, m_NotNeedActivation);
+                registryKey.SetValue(strActivationValueName, m_NotNeedActivation);
             }
             catch
             {
-                xResiter.Close();
+                registryKey.Close();
                 return;
             }
-            xResiter.Close();
+            registryKey.Close();
         }
 
         public void ValidCertiCheck()
@@ -325,23 +325,23 @@ namespace activation
         public bool CheckCurrentDate()
         {
             bool bRet = false;
-            Microsoft.Win32.RegistryKey xResiter = null;
+            Microsoft.Win32.RegistryKey registryKey = null;
 
             try
             {
-                xResiter = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(strActivationKeyName, true);
-                if (xResiter == null)
+                registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(strActivationKeyName, true);
+                if (registryKey == null)
                 {
-                    xResiter = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(strActivationKeyName);
+                    registryKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(strActivationKeyName);
                 }
-                byte[] bfirstboot = (byte[])xResiter.GetValue(strFirstbootValueName);
+                byte[] bfirstboot = (byte[])registryKey.GetValue(strFirstbootValueName);
                 if (bfirstboot == null)
                 {
                     // Before setup is complete nothing is stored and false is returned, so the
                     // 60-day window starts only once the image is complete.
                     if (CheckImageState())
                     {
-                        xResiter.SetValue(strFirstbootValueName, Encoding.Default.GetBytes(DateTime.Now.ToUniversalTime().ToString("yyyyMMddHHmmss")), Microsoft.Win32.RegistryValueKind.Binary);
+                        registryKey.SetValue(strFirstbootValueName, Encoding.Default.GetBytes(DateTime.Now.ToUniversalTime().ToString("yyyyMMddHHmmss")), Microsoft.Win32.RegistryValueKind.Binary);
                         bRet = true;
                     }
                 }
@@ -359,12 +359,12 @@ namespace activation
                         bRet = true;
                     }
                 }
-                xResiter.Close();
+                registryKey.Close();
             }
             catch
             {
-                if (xResiter != null)
-                    xResiter.Close();
+                if (registryKey != null)
+                    registryKey.Close();
                 bRet = false;
             }
 
@@ -378,15 +378,15 @@ namespace activation
         private bool CheckImageState()
         {
             bool bRet = false;
-            Microsoft.Win32.RegistryKey xResiter = null;
+            Microsoft.Win32.RegistryKey registryKey = null;
 
             try
             {
-                xResiter = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(strImageStateKeyName);
-                if (xResiter != null)
+                registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(strImageStateKeyName);
+                if (registryKey != null)
                 {
-                    String imagestate = xResiter.GetValue(strImageStateValueName).ToString();
-                    xResiter.Close();
+                    String imagestate = registryKey.GetValue(strImageStateValueName).ToString();
+                    registryKey.Close();
 
                     if (strImageStateOK.Equals(imagestate.ToUpper()))
                     {
@@ -396,8 +396,8 @@ namespace activation
             }
             catch
             {
-                if (xResiter != null)
-                    xResiter.Close();
+                if (registryKey != null)
+                    registryKey.Close();
                 bRet = false;
             }
 
