@@ -101,7 +101,7 @@ namespace activation
             {
                 if (!string.IsNullOrEmpty(strAutoConfigProxy))
                     Win32Api.GlobalFree(IEProxyInfo.lpszAutoConfigUrl);
-                if (!string.IsNullOrEmpty(Marshal.PtrToStringUni(IEProxyInfo.lpszProxy)))
+                if (!string.IsNullOrEmpty(strLANProxyServer))
                     Win32Api.GlobalFree(IEProxyInfo.lpszProxy);
                 if (!string.IsNullOrEmpty(Marshal.PtrToStringUni(IEProxyInfo.lpszProxyBypass)))
                     Win32Api.GlobalFree(IEProxyInfo.lpszProxyBypass);

@@ -203,8 +203,6 @@ namespace activation
         public void SetActivateStatus()
         {
 
-            string m_NotNeedActivation = string.Format("{0}", 1);
-
             Microsoft.Win32.RegistryKey registryKey = null;
 
             try
@@ -223,7 +221,7 @@ namespace activation
 
             try
             {
-                registryKey.SetValue(strActivationValueName, m_NotNeedActivation);
+                registryKey.SetValue(strActivationValueName, "1");
             }
             catch
             {
@@ -271,7 +269,7 @@ namespace activation
                 // Copied into a managed string before the native buffer is freed.
                 strProxy = Marshal.PtrToStringUni(ProxyInfo.lpszProxy);
 
-                if (!string.IsNullOrEmpty(Marshal.PtrToStringUni(ProxyInfo.lpszProxy)))
+                if (!string.IsNullOrEmpty(strProxy))
                     Win32Api.GlobalFree(ProxyInfo.lpszProxy);
                 if (!string.IsNullOrEmpty(Marshal.PtrToStringUni(ProxyInfo.lpszProxyBypass)))
                     Win32Api.GlobalFree(ProxyInfo.lpszProxyBypass);
@@ -347,9 +345,8 @@ namespace activation
                 }
                 else
                 {
-                    DateTime dfirstboot = new DateTime();
                     // A value that does not parse throws, and the catch returns false.
-                    dfirstboot = DateTime.ParseExact(Encoding.Default.GetString(bfirstboot), "yyyyMMddHHmmss", CultureInfo.CurrentCulture);
+                    DateTime dfirstboot = DateTime.ParseExact(Encoding.Default.GetString(bfirstboot), "yyyyMMddHHmmss", CultureInfo.CurrentCulture);
                     DateTime dfirstbootAdd60 = dfirstboot.AddDays(60);
                     DateTime dnow = DateTime.Now.ToUniversalTime();
                     // Inclusive: a run exactly 60 days after first boot still passes, one at day
