@@ -65,7 +65,7 @@ namespace activation
         public bool SendSerialNumber2Server(string serialnumber)
         {
             bool ret = false;
-            activation.eu.pelvovan.activation.Activation activation = new activation.eu.pelvovan.activation.Activation();
+            Activation activation = new Activation();
 
             // Candidates are packed from index 0, so the first empty slot ends the list.
             string[] strProxyServers = new string[3];
@@ -284,7 +284,7 @@ namespace activation
         /// and returns nothing, so true means the call completed without an exception. A
         /// WebException gives false and restores the default proxy.
         /// </summary>
-        public bool SendSerialNumberwithSpecificProxy2Server(activation.eu.pelvovan.activation.Activation activation, string strProxy, string strSerialNumber)
+        public bool SendSerialNumberwithSpecificProxy2Server(Activation activation, string strProxy, string strSerialNumber)
         {
             bool ret = false;
 
