@@ -85,7 +85,7 @@ namespace activation
             // count is reused as the loop index.
             count = 0;
 
-            for (; count < 3; count++)
+            for (; count < strProxyServers.Length; count++)
             {
                 if (string.IsNullOrEmpty(strProxyServers[count]))
                 {
