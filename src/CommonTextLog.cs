@@ -10,10 +10,8 @@ namespace activation
     /// </summary>
     internal class CommonTextLog
     {
-        // Fields
         private static readonly string programDataPath = @"C:\";
 
-        // Methods
         public void AddTextLog(string errMsg)
         {
             string logName = "test4registerunit";
